@@ -1,4 +1,6 @@
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -37,6 +39,18 @@ namespace ProjectJailbreak.Tests
                 Assert.Null(GameLocator.Find());
                 SetSteamPath(Path.Combine(t.Path, "gone"));
                 Assert.Null(GameLocator.Find());
+            }
+        }
+
+        [Fact]
+        public async Task SteamIsNotReadyWhenItNeitherRunsNorCanBeStarted()
+        {
+            using (var t = new TestDir())
+            {
+                string said = null;
+                SetSteamPath(t.Path);
+                Assert.False(await SteamHelper.EnsureRunningAsync(s => said = s, CancellationToken.None));
+                Assert.Null(said);
             }
         }
     }
