@@ -166,7 +166,7 @@ namespace ProjectJailbreak
             // Only the fresh lines are filtered here, because earlier matches are already in the
             // box.
             var visible = fresh.Where(Matches).ToList();
-            if (visible.Count == 0) return; // not one of them matches the filter
+            if (visible.Count == 0 && !trimmed) return; // not one of them matches the filter
             // Example: with 4990 lines shown and 20 new matches the total would be 5010, so the
             // box is rebuilt from the buffer's newest matches instead of appended to.
             if (trimmed || _shownCount + visible.Count > MaxShown) { Rebuild(); return; } // textarea only holds MaxShown

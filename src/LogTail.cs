@@ -18,6 +18,7 @@ namespace ProjectJailbreak
         string _path;
         long _pos;
         string _partial = "";
+        readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
         public string Path { get { return _path; } }
 
@@ -28,13 +29,13 @@ namespace ProjectJailbreak
             // Paths are compared case-insensitively, so the same file named with different casing
             // does not count as a switch.
             if (!string.Equals(path, _path, System.StringComparison.OrdinalIgnoreCase))
-            { _path = path; _pos = 0; _partial = ""; reset = true; }
+            { _path = path; _pos = 0; _partial = ""; _decoder.Reset(); reset = true; }
             // Shared read, write and delete access lets the game keep writing to the file, or
             // remove it, while it is open here.
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
                        FileShare.ReadWrite | FileShare.Delete))
             {
-                if (fs.Length < _pos) { _pos = 0; _partial = ""; reset = true; } // truncated/rotated
+                if (fs.Length < _pos) { _pos = 0; _partial = ""; _decoder.Reset(); reset = true; } // truncated/rotated
                 bool truncated = false;
                 // Example: a 2 MiB file read from position 0 starts 512 KiB before its end, and
                 // the first line of that slice is dropped further down.
@@ -47,8 +48,9 @@ namespace ProjectJailbreak
                 while (n < bytes.Length && (r = fs.Read(bytes, n, bytes.Length - n)) > 0) n += r;
                 _pos += n;
                 // The held partial text goes in front, so a line split across two reads comes out
-                // whole.
-                string chunk = _partial + Encoding.UTF8.GetString(bytes, 0, n);
+                // whole; the decoder likewise holds the bytes of a character split across reads.
+                var chars = new char[_decoder.GetCharCount(bytes, 0, n)];
+                string chunk = _partial + new string(chars, 0, _decoder.GetChars(bytes, 0, n, chars, 0));
                 int lastNl = chunk.LastIndexOf('\n');
                 // With no newline yet, everything is held and no lines are returned.
                 if (lastNl < 0) { _partial = chunk; return new List<string>(); }
