@@ -423,7 +423,7 @@ namespace ProjectJailbreak
                 await Net.DownloadVerifiedAsync(_manifest.PayloadUrl, zip, _manifest.PayloadSha256, p =>
                 {
                     SetProgress(p);
-                    _modValue.Text = (d.HasPayload ? "Updating... " : "Downloading... ") + p.ToString() + "%";
+                    _modValue.Text = (d.HasPayload ? "Updating... " : "Downloading... ") + p + "%";
                 });
                 SetStatus("Unpacking...");
                 SetProgress(-1);
