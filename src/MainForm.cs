@@ -569,7 +569,7 @@ namespace ProjectJailbreak
                 // retract.
                 deployed = true;
                 Directory.CreateDirectory(AppPaths.Logs);
-                var psi = new ProcessStartInfo(Path.Combine(_gameDir, "ROB RUN.exe"))
+                var psi = new ProcessStartInfo(Path.Combine(_gameDir, GameLocator.GameExe))
                 {
                     WorkingDirectory = _gameDir,
                     UseShellExecute = false,
